@@ -7,8 +7,6 @@ using Senparc.Weixin.MP.MvcExtension;
 using WebHost.RioContext.MessageHandlers;
 using System.Web;
 
-using Senparc.Weixin.MP.AdvancedAPIs.OAuth;
-using Senparc.Weixin.Exceptions;
 using Senparc.Weixin.MP.Entities;
 
 using Senparc.Weixin.MP.Helpers;

@@ -162,7 +162,7 @@ namespace WebHost.RioContext
             bit.Dispose();
 
             fileName = "img_" + Guid.NewGuid().ToString() + ".jpg";
-            filePath = HttpContext.Current.Request.MapPath("\\img\\" + fileName);
+            filePath = HttpContext.Current.Request.MapPath("~/img/" + fileName);
             newbit.Save(filePath);
         }
 

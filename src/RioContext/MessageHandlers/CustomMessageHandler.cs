@@ -1,6 +1,5 @@
 using Rio.Domain.Models;
 using Senparc.Weixin.MP;
-using Senparc.Weixin.MP.Agent;
 using Senparc.Weixin.MP.Containers;
 using Senparc.Weixin.MP.Entities;
 using Senparc.Weixin.MP.Entities.Request;
@@ -231,7 +230,7 @@ namespace WebHost.RioContext.MessageHandlers
                             if (currInfo != null)
                             {
                                 currInfo.IsPause = false;
-                                beginMsg.Content = "已开始定位，当前位点（" + currInfo.LocationCode + "）";
+                                beginMsg.Content = "已开始定位，当前位点（" + currInfo.LocationCode.LoactionCodeContent + "）";
                                 return beginMsg;
                             }
                             else

@@ -1,0 +1,1 @@
+<%@ Application Inherits="WebHost.MvcApplication" Language="C#" %>
