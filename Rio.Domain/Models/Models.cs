@@ -8,12 +8,11 @@ namespace Rio.Domain.Models
     /// </summary>
     public class User
     {
-        public long UserId { get; set; }
         public string UserName { get; set; }
 
         public static List<User> GetAll()
         {
-            return Database.Query("SELECT UserId, UserName FROM User", r => new User { UserId = r.GetInt64(0), UserName = r.GetString(1) });
+            return Database.Query("SELECT UserName FROM User", r => new User { UserName = r.GetString(0) });
         }
     }
 

@@ -42,7 +42,6 @@ namespace Senparc.Weixin.MP.Entities
         public string ToUserName { get; set; }
         public string FromUserName { get; set; }
         public long CreateTime { get; set; }
-        public string MsgType { get; set; }
         public long MsgId { get; set; }
     }
 

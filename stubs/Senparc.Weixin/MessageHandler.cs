@@ -128,7 +128,7 @@ namespace Senparc.Weixin.MP.MessageHandlers
         }
 
         /// <summary>
-        /// 执行：重复的消息（同一MsgId，事件则同一CreateTime）不再处理，不作回复
+        /// 执行：重复的消息（同一MsgId，事件则同类且同一CreateTime）不再处理，不作回复
         /// </summary>
         public void Execute()
         {
@@ -140,7 +140,8 @@ namespace Senparc.Weixin.MP.MessageHandlers
                     Contexts[RequestMessage.FromUserName ?? ""] = context = new TC();
                 }
                 var requests = context.RequestMessages.Cast<RequestMessageBase>();
-                if (OmitRepeatedMessage && requests.Any(r => RequestMessage.MsgId != 0 ? r.MsgId == RequestMessage.MsgId : r.CreateTime == RequestMessage.CreateTime))
+                if (OmitRepeatedMessage && requests.Any(r => RequestMessage.MsgId != 0 ? r.MsgId == RequestMessage.MsgId
+                    : r.CreateTime == RequestMessage.CreateTime && r.GetType() == RequestMessage.GetType()))
                 {
                     return;
                 }
