@@ -91,7 +91,7 @@ namespace Senparc.Weixin.MP.MessageHandlers
 
         protected MessageHandler(Stream inputStream, PostModel postModel, int maxRecordCount = 0)
         {
-            this.maxRecordCount = maxRecordCount;
+            this.maxRecordCount = maxRecordCount > 0 ? maxRecordCount : 20;
             XElement xml = XDocument.Load(inputStream).Root;
             string msgType = (string)xml.Element("MsgType"), eventType = (string)xml.Element("Event");
             RequestMessage = msgType == "text" ? new RequestMessageText()
@@ -146,7 +146,7 @@ namespace Senparc.Weixin.MP.MessageHandlers
                     return;
                 }
                 context.RequestMessages.Add(RequestMessage);
-                if (maxRecordCount > 0 && context.RequestMessages.Count > maxRecordCount)
+                if (context.RequestMessages.Count > maxRecordCount)
                 {
                     context.RequestMessages.RemoveAt(0);
                 }
