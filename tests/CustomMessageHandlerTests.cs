@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Mono.Data.Sqlite;
 using Rio.Domain.Models;
@@ -98,6 +99,18 @@ public class CustomMessageHandlerTests
         Assert.Equal("未在收集GPS信息！", Text("stranger", "result"));
         Assert.Equal("开始GPS信息收集。（当前定位点：A1）", Text("collector", "gps,A1"));
         Assert.StartsWith("无法进行该操作！", Text("collector", "gps,A1"));
+    }
+
+    [Fact]
+    public void Collections_OfManyUsersAtOnce_AreAllKept()
+    {
+        var users = Enumerable.Range(0, 300).Select(i => "many" + i).ToArray();
+        foreach (var user in users) Authorise(user);
+        LocationCode.Insert("A1");
+        Parallel.ForEach(users, user => Text(user, "gps,A1"));
+        Assert.All(users, user => Assert.Equal("", Text(user, "result")));
+        Parallel.ForEach(users, user => Click(user, "CancelGPS"));
+        Assert.All(users, user => Assert.Equal("未在收集GPS信息！", Text(user, "result")));
     }
 
     [Fact]

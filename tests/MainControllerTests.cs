@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -30,10 +31,22 @@ public class MainControllerTests
     public void Get_AnswersEchostrOnlyToTheTokensSignature()
     {
         var right = new PostModel { Signature = Sha1("1234" + "nonce" + "rio"), Timestamp = "1234", Nonce = "nonce" };
-        var wrong = new PostModel { Signature = "bad", Timestamp = "1234", Nonce = "nonce" };
+        var wrong = new PostModel { Signature = "<bad>", Timestamp = "1234", Nonce = "nonce" };
 
         Assert.Equal("hello", ((ContentResult)new MainController().Get(right, "hello")).Content);
-        Assert.StartsWith("failed:bad。", ((ContentResult)new MainController().Get(wrong, "hello")).Content);
+        Assert.StartsWith("failed:&lt;bad&gt;。", ((ContentResult)new MainController().Get(wrong, "hello")).Content);
+    }
+
+    [Fact]
+    public void Post_WithAWrongSignature_BuildsNoMenu()
+    {
+        var menu = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "weixin", "menu.json");
+        File.Delete(menu);
+        var controller = new MainController();
+        controller.ControllerContext = new ControllerContext(new Context(), new RouteData(), controller);
+
+        Assert.Equal("参数错误！", ((ContentResult)controller.Post(new PostModel { Signature = "bad", Timestamp = "1234", Nonce = "nonce" })).Content);
+        Assert.False(File.Exists(menu));
     }
 
     [Fact]
@@ -45,6 +58,7 @@ public class MainControllerTests
         Func<string, string> info = name => (string)data.GetType().GetProperty(name).GetValue(data);
 
         Assert.Equal("wxtest", info("appId"));
-        Assert.Equal(Sha1("jsapi_ticket=" + info("jsapiTicket") + "&noncestr=" + info("nonceStr") + "&timestamp=" + info("timestamp") + "&url=http://127.0.0.1/index.html"), info("signature"));
+        Assert.Null(data.GetType().GetProperty("jsapiTicket"));
+        Assert.Equal(Sha1("jsapi_ticket=" + Senparc.Weixin.MP.Containers.JsApiTicketContainer.TryGetJsApiTicket("wxtest", null) + "&noncestr=" + info("nonceStr") + "&timestamp=" + info("timestamp") + "&url=http://127.0.0.1/index.html"), info("signature"));
     }
 }

@@ -34,7 +34,7 @@ namespace WebHost.Controllers
             }
             else
             {
-                return Content("failed:" + postModel.Signature +
+                return Content("failed:" + System.Net.WebUtility.HtmlEncode(postModel.Signature) +
                     "。如果你在浏览器中看到这句话，说明此地址可以被作为微信公众账号后台的Url，请注意保持Token一致。");
             }
         }
@@ -48,15 +48,15 @@ namespace WebHost.Controllers
         [ActionName("Index")]
         public ActionResult Post(PostModel postModel)
         {
+            if (!CheckSignature.Check(postModel.Signature, postModel.Timestamp, postModel.Nonce, RioRes.token))
+            {
+                return Content("参数错误！");
+            }
+
             if(isInit==false)
             {
                 initMenu();
                 isInit = true;
-            }
-
-            if (!CheckSignature.Check(postModel.Signature, postModel.Timestamp, postModel.Nonce, RioRes.token))
-            {
-                return Content("参数错误！");
             }
 
             postModel.Token = RioRes.token;
@@ -102,7 +102,7 @@ namespace WebHost.Controllers
 
             return new JsonResult()
             {
-                Data = new {appId = RioRes.appID, nonceStr = nonceStr, timestamp = timestamp, signature = signature, jsapiTicket = jsapiTicket},
+                Data = new {appId = RioRes.appID, nonceStr = nonceStr, timestamp = timestamp, signature = signature},
                 JsonRequestBehavior = JsonRequestBehavior.AllowGet
              };
         }

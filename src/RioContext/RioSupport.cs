@@ -4,13 +4,14 @@ using Spire.Xls;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Web;
 
 namespace WebHost.RioContext
 {
     public class RioSupport
     {
-        private static RioSupport _rioSupport;
+        private static RioSupport _rioSupport = new RioSupport();
 
         public static RioSupport RioSupprotObj
         {
@@ -39,6 +40,7 @@ namespace WebHost.RioContext
             return users.Contains(userId);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool AddCurrentInfo(string userId, LocationCode locCode)
         {
             if (!ValidateUser(userId))
@@ -60,6 +62,7 @@ namespace WebHost.RioContext
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool CommitCurrentInfo(string userId)
         {
             if (!ValidateUser(userId))
@@ -77,6 +80,7 @@ namespace WebHost.RioContext
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool ShowCurrentInfo(string userId, out string path, out string fileName)
         {
             CurrentInfo showInfo = CurrentInfos.Where(ci => ci.UserId.CompareTo(userId) == 0).FirstOrDefault();
@@ -90,6 +94,7 @@ namespace WebHost.RioContext
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool CancelCurrentInfo(string userId)
         {
             if (!ValidateUser(userId))
@@ -105,6 +110,7 @@ namespace WebHost.RioContext
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool AddGPSLocation(string userId, double locX, double locY)
         {
             if (!ValidateUser(userId))
@@ -121,11 +127,13 @@ namespace WebHost.RioContext
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool IsRunning(string userId)
         {
             return CurrentInfos.Exists(temp => temp.UserId == userId);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public CurrentInfo GetCurrInfo(string userId)
         {
             return CurrentInfos.Find(curr => curr.UserId == userId);
@@ -157,13 +165,16 @@ namespace WebHost.RioContext
                 serie1.Values = wsheet.Range["B1:B" + locations.Length];
             }
 
-            System.Drawing.Bitmap bit = new System.Drawing.Bitmap(wbook.SaveChartAsImage(wsheet)[0]);
+            System.Drawing.Image chartImage = wbook.SaveChartAsImage(wsheet)[0];
+            System.Drawing.Bitmap bit = new System.Drawing.Bitmap(chartImage);
+            chartImage.Dispose();
             System.Drawing.Bitmap newbit = new System.Drawing.Bitmap(bit);
             bit.Dispose();
 
             fileName = "img_" + Guid.NewGuid().ToString() + ".jpg";
             filePath = HttpContext.Current.Request.MapPath("~/img/" + fileName);
             newbit.Save(filePath);
+            newbit.Dispose();
         }
 
     }

@@ -100,10 +100,16 @@ namespace WebHost.RioContext.MessageHandlers
                             if (filePath != null && fileName != null)
                             {
                                 var msg = CreateResponseMessage<ResponseMessageImage>();
-                                var updateResult = Senparc.Weixin.MP.AdvancedAPIs.MediaApi.UploadTemporaryMedia(AccessTokenContainer.TryGetAccessToken(RioRes.appID, RioRes.appSecret), UploadMediaFileType.image, filePath, 86400000);
-                                msg.Image.MediaId = updateResult.media_id;
-                                FileInfo info = new FileInfo(filePath);
-                                info.Delete();
+                                try
+                                {
+                                    var updateResult = Senparc.Weixin.MP.AdvancedAPIs.MediaApi.UploadTemporaryMedia(AccessTokenContainer.TryGetAccessToken(RioRes.appID, RioRes.appSecret), UploadMediaFileType.image, filePath, 86400000);
+                                    msg.Image.MediaId = updateResult.media_id;
+                                }
+                                finally
+                                {
+                                    FileInfo info = new FileInfo(filePath);
+                                    info.Delete();
+                                }
                                 return msg;
                             }
                         }
@@ -248,10 +254,16 @@ namespace WebHost.RioContext.MessageHandlers
                                 if (RioSupport.RioSupprotObj.ShowCurrentInfo(requestMessage.FromUserName, out filePath, out fileName))
                                 {
                                     var msg = CreateResponseMessage<ResponseMessageImage>();
-                                    var updateResult = Senparc.Weixin.MP.AdvancedAPIs.MediaApi.UploadTemporaryMedia(AccessTokenContainer.TryGetAccessToken(RioRes.appID, RioRes.appSecret), UploadMediaFileType.image, filePath, 86400000);
-                                    msg.Image.MediaId = updateResult.media_id;
-                                    FileInfo info = new FileInfo(filePath);
-                                    info.Delete();
+                                    try
+                                    {
+                                        var updateResult = Senparc.Weixin.MP.AdvancedAPIs.MediaApi.UploadTemporaryMedia(AccessTokenContainer.TryGetAccessToken(RioRes.appID, RioRes.appSecret), UploadMediaFileType.image, filePath, 86400000);
+                                        msg.Image.MediaId = updateResult.media_id;
+                                    }
+                                    finally
+                                    {
+                                        FileInfo info = new FileInfo(filePath);
+                                        info.Delete();
+                                    }
                                     return msg;
                                 }
                             }
