@@ -5,7 +5,6 @@ using Senparc.Weixin.MP.Entities.Request;
 using Senparc.Weixin.MP;
 using Senparc.Weixin.MP.MvcExtension;
 using WebHost.RioContext.MessageHandlers;
-using System.Web;
 
 using Senparc.Weixin.MP.Entities;
 
