@@ -13,7 +13,7 @@ namespace WebHost.RioContext
     {
         private static RioSupport _rioSupport = new RioSupport();
 
-        public static RioSupport RioSupprotObj
+        public static RioSupport RioSupportObj
         {
             get
             {
@@ -47,8 +47,8 @@ namespace WebHost.RioContext
             {
                 return false;
             }
-            CurrentInfo currInfos = CurrentInfos.Where(ci => ci.UserId.CompareTo(userId) == 0).FirstOrDefault();
-            if (currInfos != null)
+            CurrentInfo currInfo = CurrentInfos.Where(ci => ci.UserId.CompareTo(userId) == 0).FirstOrDefault();
+            if (currInfo != null)
             {
                 return false;
             }

@@ -67,7 +67,7 @@ namespace WebHost.RioContext.MessageHandlers
                         }
                         else
                         {
-                            if (RioSupport.RioSupprotObj.AddCurrentInfo(requestMessage.FromUserName, loc))
+                            if (RioSupport.RioSupportObj.AddCurrentInfo(requestMessage.FromUserName, loc))
                             {
                                 responseMessage.Content = "开始GPS信息收集。（当前定位点：" + loc.LoactionCodeContent + "）";
                             }
@@ -102,8 +102,8 @@ namespace WebHost.RioContext.MessageHandlers
                                 var msg = CreateResponseMessage<ResponseMessageImage>();
                                 try
                                 {
-                                    var updateResult = Senparc.Weixin.MP.AdvancedAPIs.MediaApi.UploadTemporaryMedia(AccessTokenContainer.TryGetAccessToken(RioRes.appID, RioRes.appSecret), UploadMediaFileType.image, filePath, 86400000);
-                                    msg.Image.MediaId = updateResult.media_id;
+                                    var uploadResult = Senparc.Weixin.MP.AdvancedAPIs.MediaApi.UploadTemporaryMedia(AccessTokenContainer.TryGetAccessToken(RioRes.appID, RioRes.appSecret), UploadMediaFileType.image, filePath, 86400000);
+                                    msg.Image.MediaId = uploadResult.media_id;
                                 }
                                 finally
                                 {
@@ -145,7 +145,7 @@ namespace WebHost.RioContext.MessageHandlers
                     }
                     else
                     {
-                        if (RioSupport.RioSupprotObj.IsRunning(requestMessage.FromUserName))
+                        if (RioSupport.RioSupportObj.IsRunning(requestMessage.FromUserName))
                         {
                             responseMessage.Content = "无法进行该操作！正在进行GSP收集，若要重新开始，请先取消本次GPS收集！";
                             return responseMessage;
@@ -155,7 +155,7 @@ namespace WebHost.RioContext.MessageHandlers
                         {
                             LocationCode.Insert(contents[1].Trim());
                             loc = LocationCode.Get(contents[1].Trim());
-                            if (RioSupport.RioSupprotObj.AddCurrentInfo(requestMessage.FromUserName, loc))
+                            if (RioSupport.RioSupportObj.AddCurrentInfo(requestMessage.FromUserName, loc))
                             {
                                 responseMessage.Content = "已创建新位点并开始GPS信息收集。（当前定位点：" + loc.LoactionCodeContent + "）";
                             }
@@ -174,15 +174,15 @@ namespace WebHost.RioContext.MessageHandlers
                 if (contents[0].Trim().ToLower().CompareTo("result") == 0)
                 {
                     var textMessage = CreateResponseMessage<ResponseMessageText>();
-                    if (RioSupport.RioSupprotObj.IsRunning(requestMessage.FromUserName))
+                    if (RioSupport.RioSupportObj.IsRunning(requestMessage.FromUserName))
                     {
                         StringBuilder strB = new StringBuilder();
-                        var gpsones = RioSupport.RioSupprotObj.GetCurrInfo(requestMessage.FromUserName).GPSLocations;
-                        foreach (var gpsone in gpsones)
+                        var locations = RioSupport.RioSupportObj.GetCurrInfo(requestMessage.FromUserName).GPSLocations;
+                        foreach (var location in locations)
                         {
-                            strB.Append(gpsone.LocationY);
+                            strB.Append(location.LocationY);
                             strB.Append(",");
-                            strB.Append(gpsone.LocationX);
+                            strB.Append(location.LocationX);
                             strB.Append("\n");
                         }
                         textMessage.Content = strB.ToString();
@@ -211,7 +211,7 @@ namespace WebHost.RioContext.MessageHandlers
         /// <returns></returns>
         public override IResponseMessageBase OnEvent_LocationRequest(RequestMessageEvent_Location requestMessage)
         {
-            RioSupport.RioSupprotObj.AddGPSLocation(requestMessage.FromUserName, Convert.ToDouble(requestMessage.Longitude), Convert.ToDouble(requestMessage.Latitude));
+            RioSupport.RioSupportObj.AddGPSLocation(requestMessage.FromUserName, Convert.ToDouble(requestMessage.Longitude), Convert.ToDouble(requestMessage.Latitude));
 
             var responseMessage = CreateResponseMessage<ResponseMessageNoResponse>();
             return responseMessage;
@@ -232,7 +232,7 @@ namespace WebHost.RioContext.MessageHandlers
                     case "BeginGPS":
                         {
                             var beginMsg = CreateResponseMessage<ResponseMessageText>();
-                            var currInfo = RioSupport.RioSupprotObj.GetCurrInfo(requestMessage.FromUserName);
+                            var currInfo = RioSupport.RioSupportObj.GetCurrInfo(requestMessage.FromUserName);
                             if (currInfo != null)
                             {
                                 currInfo.IsPause = false;
@@ -247,17 +247,17 @@ namespace WebHost.RioContext.MessageHandlers
                         }
                     case "ShowGPS":
                         {
-                            if (RioSupport.RioSupprotObj.IsRunning(requestMessage.FromUserName))
+                            if (RioSupport.RioSupportObj.IsRunning(requestMessage.FromUserName))
                             {
                                 string filePath = null;
                                 string fileName = null;
-                                if (RioSupport.RioSupprotObj.ShowCurrentInfo(requestMessage.FromUserName, out filePath, out fileName))
+                                if (RioSupport.RioSupportObj.ShowCurrentInfo(requestMessage.FromUserName, out filePath, out fileName))
                                 {
                                     var msg = CreateResponseMessage<ResponseMessageImage>();
                                     try
                                     {
-                                        var updateResult = Senparc.Weixin.MP.AdvancedAPIs.MediaApi.UploadTemporaryMedia(AccessTokenContainer.TryGetAccessToken(RioRes.appID, RioRes.appSecret), UploadMediaFileType.image, filePath, 86400000);
-                                        msg.Image.MediaId = updateResult.media_id;
+                                        var uploadResult = Senparc.Weixin.MP.AdvancedAPIs.MediaApi.UploadTemporaryMedia(AccessTokenContainer.TryGetAccessToken(RioRes.appID, RioRes.appSecret), UploadMediaFileType.image, filePath, 86400000);
+                                        msg.Image.MediaId = uploadResult.media_id;
                                     }
                                     finally
                                     {
@@ -278,15 +278,15 @@ namespace WebHost.RioContext.MessageHandlers
                     case "ShowTextGPS":
                         {
                             var textMessage = CreateResponseMessage<ResponseMessageText>();
-                            if (RioSupport.RioSupprotObj.IsRunning(requestMessage.FromUserName))
+                            if (RioSupport.RioSupportObj.IsRunning(requestMessage.FromUserName))
                             {
                                 StringBuilder strB = new StringBuilder();
-                                var gpsones = RioSupport.RioSupprotObj.GetCurrInfo(requestMessage.FromUserName).GPSLocations;
-                                foreach (var gpsone in gpsones)
+                                var locations = RioSupport.RioSupportObj.GetCurrInfo(requestMessage.FromUserName).GPSLocations;
+                                foreach (var location in locations)
                                 {
-                                    strB.Append(gpsone.LocationY);
+                                    strB.Append(location.LocationY);
                                     strB.Append(",");
-                                    strB.Append(gpsone.LocationX);
+                                    strB.Append(location.LocationX);
                                     strB.Append("\n");
                                 }
                                 textMessage.Content = strB.ToString();
@@ -298,9 +298,9 @@ namespace WebHost.RioContext.MessageHandlers
                             return textMessage;
                         }
                     case "CancelGPS":
-                        if (RioSupport.RioSupprotObj.IsRunning(requestMessage.FromUserName))
+                        if (RioSupport.RioSupportObj.IsRunning(requestMessage.FromUserName))
                         {
-                            if (RioSupport.RioSupprotObj.CancelCurrentInfo(requestMessage.FromUserName))
+                            if (RioSupport.RioSupportObj.CancelCurrentInfo(requestMessage.FromUserName))
                             {
                                 var responseMessage = CreateResponseMessage<ResponseMessageText>();
                                 responseMessage.Content = "已取消并删除本次收集的GPS信息!";
@@ -315,9 +315,9 @@ namespace WebHost.RioContext.MessageHandlers
                         }
                         break;
                     case "CommitGPS":
-                        if (RioSupport.RioSupprotObj.IsRunning(requestMessage.FromUserName))
+                        if (RioSupport.RioSupportObj.IsRunning(requestMessage.FromUserName))
                         {
-                            if (RioSupport.RioSupprotObj.CommitCurrentInfo(requestMessage.FromUserName))
+                            if (RioSupport.RioSupportObj.CommitCurrentInfo(requestMessage.FromUserName))
                             {
                                 var responseMessage = CreateResponseMessage<ResponseMessageText>();
                                 responseMessage.Content = "提交成功！";
@@ -339,7 +339,7 @@ namespace WebHost.RioContext.MessageHandlers
                     case "PauseGPS":
                         {
                             var responseMessage = CreateResponseMessage<ResponseMessageText>();
-                            var currInfo = RioSupport.RioSupprotObj.GetCurrInfo(requestMessage.FromUserName);
+                            var currInfo = RioSupport.RioSupportObj.GetCurrInfo(requestMessage.FromUserName);
                             if (currInfo == null)
                             {
                                 responseMessage.Content = "未在收集GPS信息！";
